@@ -86,11 +86,14 @@ namespace SelectiveKeepOnDeath
         /// </summary>
         private const long ReloadDelayTicks = 10000000L; // 1 second
 
+        // Held by the plugin, because an unreferenced watcher is collected and stops raising events.
+        private System.IO.FileSystemWatcher watcher;
+
         private void SetupConfigWatcher()
         {
             // Watches only files with this plugin's config file name, starting in the BepInEx
             // config folder.
-            System.IO.FileSystemWatcher watcher = new System.IO.FileSystemWatcher(Paths.ConfigPath, System.IO.Path.GetFileName(Config.ConfigFilePath));
+            watcher = new System.IO.FileSystemWatcher(Paths.ConfigPath, System.IO.Path.GetFileName(Config.ConfigFilePath));
             watcher.Changed += ReloadConfig;
             watcher.Created += ReloadConfig;
             watcher.Renamed += ReloadConfig;
