@@ -82,9 +82,9 @@ namespace SelectiveKeepOnDeath
 
         private DateTime lastReloadTime;
         /// <summary>
-        /// A tick is 100 ns, so 10,000,000 ticks = 1 s.
+        /// One second, in ticks.
         /// </summary>
-        private const long ReloadDelayTicks = 10000000L; // 1 second
+        private const long ReloadDelayTicks = TimeSpan.TicksPerSecond;
 
         // Held by the plugin, because an unreferenced watcher is collected and stops raising events.
         private System.IO.FileSystemWatcher watcher;
