@@ -163,7 +163,7 @@ namespace SelectiveKeepOnDeath
         /// Maps each ItemData.ItemType value to the config setting of its category.
         /// Types without a category of their own follow KeepMisc.
         /// </summary>
-        private static bool IsCategoryKept(ItemDrop.ItemData.ItemType type)
+        private static bool IsCategoryKept(ItemData.ItemType type)
         {
             // Any ItemType value not listed here falls to the default case and follows KeepMisc.
             switch (type)
