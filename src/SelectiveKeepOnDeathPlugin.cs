@@ -204,8 +204,8 @@ namespace SelectiveKeepOnDeath
 
         private static HashSet<string> ParseList(string value)
         {
-            // Splits on commas, trims entries and drops blanks. Matching ignores case. Example: "
-            // copper, ,Tin" gives {copper, Tin}, which matches a prefab named Copper.
+            // Splits on commas, trims entries and drops blanks. Matching ignores case. Example:
+            // "copper, ,Tin" gives {copper, Tin}, which matches a prefab named Copper.
             return new HashSet<string>(value.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim()).Where(s => s.Length > 0), StringComparer.OrdinalIgnoreCase);
         }
     }
